@@ -1,0 +1,115 @@
+using BridaDor;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+
+namespace BridaDor
+{
+    internal class DDPipeConnection : AbstractDeviceDriversConnection
+    {
+        private DeviceDriversPipes pipesToLauncher;
+        private DeviceDriversPipes pipesToAgent;
+        public String environment { get; set; }
+
+        public DDPipeConnection(BrowserConnection browserConnection) : base(browserConnection) { }
+
+        public void Init() {
+            pipesToLauncher = new DeviceDriversPipes("Launcher", this, 100, Connected);
+            pipesToAgent = new DeviceDriversPipes("Agent", this, 100, Connected);
+        }
+
+        private void Connected(DeviceDriversPipes pipe) {
+            var message = new Message(Program.MANAGEMENT, "pipeConnected", "");
+            message.uuid = uuid;
+            pipe.WriteJson(Program.SerializeMessage(message));
+        }
+
+        public override void WriteMessageToDeviceDrivers(Message message)
+        {
+            message.uuid = uuid;
+            WriteJsonToDeviceDrivers(Program.SerializeMessage(message));
+        }
+
+        public void HandleJsonFromDeviceDrivers(string json) {
+            browserConnection.WriteJsonToBrowser(json);
+        }
+
+        protected void WriteJsonToDeviceDrivers(String json) {
+            pipesToLauncher.WriteJson(json);
+            pipesToAgent.WriteJson(json);
+        }
+
+        public override void Connect(string environment)
+        {
+            if (this.environment != null && !this.environment.Equals(environment))
+            {
+                throw new ArgumentException("trying to start " + environment + " but already on " + this.environment);
+            }
+            this.environment = environment;
+            Init();
+            String exe;
+
+
+            var thisExePath = Assembly.GetEntryAssembly().Location;
+
+            DirectoryInfo machineFolder = Directory.GetParent(thisExePath);
+            DirectoryInfo folder = machineFolder;
+
+            var javaPath = machineFolder + "\\..\\CommonFiles\\java\\bin\\javaw.exe";
+            Program.Debug("Testing: "+javaPath);
+            if (File.Exists(javaPath))
+            {
+                exe = javaPath;
+            }
+            else
+            {
+                browserConnection.WriteMessageToBrowser(new Response("MANAGEMENT", "error", "Unable to find java"));
+                return;
+            }
+            var appdevicedriver = folder.GetFiles("devicedrivers*.jar");
+            if (appdevicedriver.Length != 1)
+            {
+                browserConnection.WriteMessageToBrowser(new Response("MANAGEMENT", "error", "Unable to find bootstrapper"));
+                return;
+            } else
+            {
+                javaPath = @"c:\galravik\jdk1.8.0_181\bin\javaw.exe";
+            }
+            Program.Debug("Using: "+javaPath+", "+appdevicedriver[0]);
+            var ProcessInfo = new ProcessStartInfo();
+            ProcessInfo.FileName = exe;
+
+            ProcessInfo.Arguments = @"-cp C:\galravik\svn-trunk\galravik2-applets\app\tnapplets\devicedriver-agent-manager\target\devicedrivers-agent-manager-1.0-SNAPSHOT-fulljar.jar" +
+                " -XX:MaxMetaspaceSize=64M -Xmx256m -XX:+UseG1GC" +
+                " com.galravik.desk.MainApplicationWebExt " + environment;
+            ProcessInfo.WindowStyle = ProcessWindowStyle.Hidden;
+            ProcessInfo.UseShellExecute = false;
+            ProcessInfo.RedirectStandardError = true;
+            ProcessInfo.RedirectStandardOutput = true;
+
+            pipesToLauncher.Connect();
+            pipesToAgent.Connect();
+
+        }
+
+        class ProcessStreamConsumer
+        {
+            private StreamReader reader;
+            public ProcessStreamConsumer(StreamReader reader)
+            {
+                this.reader = reader;
+            }
+
+            public void Consume()
+            {
+                char[] buffer = new char[1024];
+                int chars;
+                while ((chars = reader.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    Console.Error.Write(buffer, 0, chars);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using System.Collections.Generic;
+
+namespace BridaDor
+{
+    class Message
+    {
+        public string serviceType { get; set; }
+        public string action { get; set; }
+        public IList<string> args { get; set; }
+        public string uuid { get; set; }
+
+        public Message()
+        {
+        }
+
+        public Message(string serviceType, string action, string param0)
+        {
+            this.serviceType = serviceType;
+            this.action = action;
+            args = new string[] { param0 };
+
+        }
+
+    }
+}

@@ -1,0 +1,25 @@
+using System.Collections.Generic;
+
+namespace BridaDor
+{
+    class Response
+    {
+        public string serviceType { get; set; }
+        public string callbackAction { get; set; }
+        public IList<string> args { get; set; }
+        public string uuid { get; set; }
+
+        public Response()
+        {
+        }
+
+        public Response(string serviceType, string action, string param0)
+        {
+            this.serviceType = serviceType;
+            this.callbackAction = action;
+            args = new string[] { param0 };
+
+        }
+
+    }
+}
