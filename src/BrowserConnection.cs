@@ -35,14 +35,14 @@ namespace BridaDor
             }
 
 
-            var buffer = new char[length];
+            var buffer = new byte[length];
             int readSum = 0;
-            using (var reader = new StreamReader(stdin))
-                while (reader.Peek() >= 0)
-                {
-                    readSum = readSum + reader.Read(buffer, 0, buffer.Length);
-                }
-            String json = new String(buffer);
+            int read;
+            while (readSum < length && (read = stdin.Read(buffer, readSum, length - readSum)) > 0)
+            {
+                readSum = readSum + read;
+            }
+            String json = Encoding.UTF8.GetString(buffer, 0, readSum);
             Program.Debug("Received : >" + json + "<");
             if (readSum != length)
             {

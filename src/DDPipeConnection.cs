@@ -3,6 +3,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 
 namespace BridaDor
 {
@@ -72,15 +73,12 @@ namespace BridaDor
             {
                 browserConnection.WriteMessageToBrowser(new Response("MANAGEMENT", "error", "Unable to find bootstrapper"));
                 return;
-            } else
-            {
-                javaPath = @"c:\galravik\jdk1.8.0_181\bin\javaw.exe";
             }
             Program.Debug("Using: "+javaPath+", "+appdevicedriver[0]);
             var ProcessInfo = new ProcessStartInfo();
             ProcessInfo.FileName = exe;
 
-            ProcessInfo.Arguments = @"-cp C:\galravik\svn-trunk\galravik2-applets\app\tnapplets\devicedriver-agent-manager\target\devicedrivers-agent-manager-1.0-SNAPSHOT-fulljar.jar" +
+            ProcessInfo.Arguments = "-cp \"" + appdevicedriver[0].FullName + "\"" +
                 " -XX:MaxMetaspaceSize=64M -Xmx256m -XX:+UseG1GC" +
                 " com.galravik.desk.MainApplicationWebExt " + environment;
             ProcessInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -90,6 +88,9 @@ namespace BridaDor
 
             pipesToLauncher.Connect();
             pipesToAgent.Connect();
+            var process = Process.Start(ProcessInfo);
+            new Thread(new ProcessStreamConsumer(process.StandardOutput).Consume).Start();
+            new Thread(new ProcessStreamConsumer(process.StandardError).Consume).Start();
 
         }
 
