@@ -8,6 +8,7 @@ namespace BridaDor
     class BrowserConnection
     {
         private AbstractDeviceDriversConnection deviceDriverConnection=null;
+        private static readonly object writeLock = new object();
 
         public BrowserConnection()
         {
@@ -60,9 +61,12 @@ namespace BridaDor
             var lengthBytes = BitConverter.GetBytes(length);
 
             var stdout = Console.OpenStandardOutput();
-            stdout.Write(lengthBytes, 0, lengthBytes.Length);
-            stdout.Write(bytes, 0, bytes.Length);
-            stdout.Flush();
+            lock (writeLock)
+            {
+                stdout.Write(lengthBytes, 0, lengthBytes.Length);
+                stdout.Write(bytes, 0, bytes.Length);
+                stdout.Flush();
+            }
         }
 
         public void WriteMessageToBrowser(Response response)

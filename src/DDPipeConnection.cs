@@ -89,8 +89,8 @@ namespace BridaDor
             pipesToLauncher.Connect();
             pipesToAgent.Connect();
             var process = Process.Start(ProcessInfo);
-            new Thread(new ProcessStreamConsumer(process.StandardOutput).Consume).Start();
-            new Thread(new ProcessStreamConsumer(process.StandardError).Consume).Start();
+            new Thread(new ProcessStreamConsumer(process.StandardOutput).Consume) { IsBackground = true }.Start();
+            new Thread(new ProcessStreamConsumer(process.StandardError).Consume) { IsBackground = true }.Start();
 
         }
 

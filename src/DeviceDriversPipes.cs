@@ -27,7 +27,7 @@ namespace BridaDor
         }
 
         public void Connect() {
-            new Thread(ConnectionThread).Start();
+            new Thread(ConnectionThread) { IsBackground = true }.Start();
         }
 
       private void ConnectionThread() {
@@ -48,13 +48,16 @@ namespace BridaDor
                 } catch (InvalidOperationException) {
                 }
             }
-            if (pipeWriter!= null) {
-                try {
-                    pipeWriter.Close();
-                    pipeWriter.Dispose();
-                    pipeWriteServer.Close();
-                    pipeWriteServer.Dispose();
-                } catch (InvalidOperationException) {
+            lock (this) {
+                if (pipeWriter!= null) {
+                    try {
+                        pipeWriter.Close();
+                        pipeWriter.Dispose();
+                        pipeWriteServer.Close();
+                        pipeWriteServer.Dispose();
+                    } catch (InvalidOperationException) {
+                    } catch (IOException) {
+                    }
                 }
             }
             pipeReadServer = new NamedPipeServerStream("devicedrivers-"+owner.environment+"-DtoB", PipeDirection.InOut, maxClientCount);
@@ -78,10 +81,15 @@ namespace BridaDor
         }
 
         public void WriteJson(String json) {
-            if (!running) {
-                 return;
+            lock (this) {
+                if (!running) {
+                     return;
+                }
+                try {
+                    pipeWriter.WriteLine(json);
+                } catch (IOException) {
+                }
             }
-            pipeWriter.WriteLine(json);
         }
     }
 }
