@@ -82,7 +82,7 @@ namespace BridaDor
         protected void HandleBrowserMessage(Message message)
         {
             Program.Debug("Handling: " + message.serviceType + "/" + message.action);
-            if ("MANAGEMENT".Equals(message.serviceType) && "startLauncher".Equals(message.action))
+            if (Program.MANAGEMENT.Equals(message.serviceType) && "startLauncher".Equals(message.action))
             {
                 deviceDriverConnection = new DDPipeConnection(this);
                 deviceDriverConnection.Connect(message.args[0]);
@@ -99,7 +99,7 @@ namespace BridaDor
         public void Start()
         {
             Program.Debug("Starting");
-            WriteMessageToBrowser(new Response("MANAGEMENT","flow","WebExtApp"));
+            WriteMessageToBrowser(new Response(Program.MANAGEMENT,"flow","WebExtApp"));
             string json = null;
             while ((json=BrowserConnection.ReadFromBrowser()) != null)
             {

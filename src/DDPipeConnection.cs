@@ -65,13 +65,13 @@ namespace BridaDor
             }
             else
             {
-                browserConnection.WriteMessageToBrowser(new Response("MANAGEMENT", "error", "Unable to find java"));
+                browserConnection.WriteMessageToBrowser(new Response(Program.MANAGEMENT, "error", "Unable to find java"));
                 return;
             }
             var appdevicedriver = folder.GetFiles("devicedrivers*.jar");
             if (appdevicedriver.Length != 1)
             {
-                browserConnection.WriteMessageToBrowser(new Response("MANAGEMENT", "error", "Unable to find bootstrapper"));
+                browserConnection.WriteMessageToBrowser(new Response(Program.MANAGEMENT, "error", "Unable to find bootstrapper"));
                 return;
             }
             Program.Debug("Using: "+javaPath+", "+appdevicedriver[0]);
