@@ -13,11 +13,11 @@ namespace BridaDor
         {
         }
 
-        public Message(string serviceType, string action, string param0)
+        public Message(string serviceType, string action, string arg)
         {
             this.serviceType = serviceType;
             this.action = action;
-            args = new string[] { param0 };
+            args = new string[] { arg };
 
         }
 

@@ -88,14 +88,14 @@ with some example values:
             }
         }
 
-        public static string SerializeMessage(Message Message)
+        public static string SerializeMessage(Message message)
         {
-            return Newtonsoft.Json.JsonConvert.SerializeObject(Message);
+            return Newtonsoft.Json.JsonConvert.SerializeObject(message);
         }
 
-        public static string SerializeResponse(Response Message)
+        public static string SerializeResponse(Response response)
         {
-            return Newtonsoft.Json.JsonConvert.SerializeObject(Message);
+            return Newtonsoft.Json.JsonConvert.SerializeObject(response);
         }
 
         public static Message DeserializeMessage(string json)

@@ -13,11 +13,11 @@ namespace BridaDor
         {
         }
 
-        public Response(string serviceType, string action, string param0)
+        public Response(string serviceType, string callbackAction, string arg)
         {
             this.serviceType = serviceType;
-            this.callbackAction = action;
-            args = new string[] { param0 };
+            this.callbackAction = callbackAction;
+            args = new string[] { arg };
 
         }
 
