@@ -55,7 +55,6 @@ namespace BridaDor
             var thisExePath = Assembly.GetEntryAssembly().Location;
 
             DirectoryInfo machineFolder = Directory.GetParent(thisExePath);
-            DirectoryInfo folder = machineFolder;
 
             var javaPath = machineFolder + "\\..\\CommonFiles\\java\\bin\\javaw.exe";
             Program.Debug("Testing: "+javaPath);
@@ -68,27 +67,27 @@ namespace BridaDor
                 browserConnection.WriteMessageToBrowser(new Response(Program.MANAGEMENT, "error", "Unable to find java"));
                 return;
             }
-            var appdevicedriver = folder.GetFiles("devicedrivers*.jar");
-            if (appdevicedriver.Length != 1)
+            var deviceDriversJars = machineFolder.GetFiles("devicedrivers*.jar");
+            if (deviceDriversJars.Length != 1)
             {
                 browserConnection.WriteMessageToBrowser(new Response(Program.MANAGEMENT, "error", "Unable to find bootstrapper"));
                 return;
             }
-            Program.Debug("Using: "+javaPath+", "+appdevicedriver[0]);
-            var ProcessInfo = new ProcessStartInfo();
-            ProcessInfo.FileName = exe;
+            Program.Debug("Using: "+javaPath+", "+deviceDriversJars[0]);
+            var processInfo = new ProcessStartInfo();
+            processInfo.FileName = exe;
 
-            ProcessInfo.Arguments = "-cp \"" + appdevicedriver[0].FullName + "\"" +
+            processInfo.Arguments = "-cp \"" + deviceDriversJars[0].FullName + "\"" +
                 " -XX:MaxMetaspaceSize=64M -Xmx256m -XX:+UseG1GC" +
                 " com.galravik.desk.MainApplicationWebExt " + environment;
-            ProcessInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            ProcessInfo.UseShellExecute = false;
-            ProcessInfo.RedirectStandardError = true;
-            ProcessInfo.RedirectStandardOutput = true;
+            processInfo.WindowStyle = ProcessWindowStyle.Hidden;
+            processInfo.UseShellExecute = false;
+            processInfo.RedirectStandardError = true;
+            processInfo.RedirectStandardOutput = true;
 
             pipesToLauncher.Connect();
             pipesToAgent.Connect();
-            var process = Process.Start(ProcessInfo);
+            var process = Process.Start(processInfo);
             new Thread(new ProcessStreamConsumer(process.StandardOutput).Consume) { IsBackground = true }.Start();
             new Thread(new ProcessStreamConsumer(process.StandardError).Consume) { IsBackground = true }.Start();
 
